@@ -184,10 +184,10 @@ namespace TransformService {
         private void SetupPath() {
             try {
                 string basePath = AppDomain.CurrentDomain.BaseDirectory;
-                this._gSensorToggle = basePath + this._toggleName;
-                this._touchpadOprationPath = basePath + this._touchpadName;
-                this._toastPath = basePath + this._toastName;
-                this._launcher = basePath + this._launcherName;
+                this._gSensorToggle = Path.Combine(basePath, this._toggleName);
+                this._touchpadOprationPath = Path.Combine(basePath, this._touchpadName);
+                this._toastPath = Path.Combine(basePath, this._toastName);
+                this._launcher = Path.Combine(basePath, this._launcherName);
                 this._dir = basePath;
             }
             catch (Exception ex) {
@@ -618,19 +618,20 @@ namespace TransformService {
 
                 WindowsIdentity WIRC = new WindowsIdentity(hTokenSIC);
                 WindowsImpersonationContext WIC = WIRC.Impersonate();
+                try {
+                    string appdataFolder = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+                    this._settingPath = appdataFolder;
 
-                string appdataFolder = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-                this._settingPath = appdataFolder;
+                    LibTransformConfig config = new LibTransformConfig();
+                    config.LoadFromFile(appdataFolder);
 
-                LibTransformConfig config = new LibTransformConfig();
-                config.LoadFromFile(appdataFolder);
-
-                if (config.ShowToast) {
-                    result = true;
+                    if (config.ShowToast) {
+                        result = true;
+                    }
                 }
-
-                // Reverting here is skipped if loading throws.
-                WIC.Undo();
+                finally {
+                    WIC.Undo();
+                }
             }
             catch (Exception ex) {
                 EventLog.WriteEntry(ex.ToString(), EventLogEntryType.Error);
@@ -833,7 +834,7 @@ namespace TransformService {
                     Vector v2 = new Vector(data2.Y, data2.Z);
 
                     // result: angle
-                    double angle = Vector.AngleBetween(v1, v2);
+                    double angle = Math.Atan2(Vector.CrossProduct(v1, v2), v1 * v2) * 180.0 / Math.PI;
                     if (angle < 0d) { angle += 360d; }
 
                     if (this._logAngle) {

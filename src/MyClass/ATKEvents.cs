@@ -27,7 +27,7 @@ namespace TransformService.MyClass {
 
         public static void SetLightKeyboardWithEvent(bool bEnable) {
             // Opening fails silently when no process has created the event; the mode event is then
-            // left untouched. This handle is not closed here.
+            // left untouched.
             IntPtr intPtr = ATKEvents.OpenEvent(EVENT_MODIFY_STATE, false, "Global\\BRIVERIA ASLDRSrv Laptop Mode Event");
             if (intPtr != IntPtr.Zero) {
                 if (bEnable) {
@@ -36,6 +36,7 @@ namespace TransformService.MyClass {
                 else {
                     ATKEvents.ResetEvent(intPtr);
                 }
+                ATKEvents.CloseHandle(intPtr);
             }
             // The change event is always set after the mode event, so a listener woken by it sees
             // the new mode.
