@@ -67,7 +67,10 @@ namespace Windows7.Sensors {
         private static void Poll(object state) {
             string report = null;
             try {
-                report = File.ReadAllText(_devicePath);
+                // Shared, so that a program writing or removing the reading is never refused.
+                using (var reader = new StreamReader(new FileStream(_devicePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))) {
+                    report = reader.ReadToEnd();
+                }
             }
             catch (IOException) {
             }

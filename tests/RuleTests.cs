@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Security.Principal;
 using TransformService.MyClass;
+using Windows7.Sensors;
 using Xunit;
 
 using FlipStatus = TransformService.TransformService.FlipStatus;
@@ -35,7 +36,7 @@ namespace TransformService.Tests {
             Machine.Set(service, "_sensorReady", true);
             Machine.Write("lid-sensor.txt", lid);
             Machine.Write("base-sensor.txt", baseReadings);
-            Assert.True(Machine.Wait(() => Windows7.Sensors.SensorManager.GetSensorsByTypeId<Windows7.Sensors.Accelerometer3D>().Length == 1));
+            Assert.True(Machine.Wait(() => SensorManager.GetSensorsByTypeId<Accelerometer3D>().Length == 1));
             Analyse(service, 1);
             return service;
         }
@@ -113,9 +114,9 @@ namespace TransformService.Tests {
         public void FailedRotationReadAppliesTheActionsAgain() {
             Machine.SetRotation(null);
             this._machine.Start(Machine.NotebookLid);
-            Assert.True(Machine.Wait(() => Machine.Read("keyboard.txt") == "1"));
-            Machine.Write("keyboard.txt", "gone");
-            Assert.True(Machine.Wait(() => Machine.Read("keyboard.txt") == "1"));
+            Assert.True(Machine.Wait(() => Machine.Read("touchpad.txt") == "0"));
+            Machine.Write("touchpad.txt", "gone");
+            Assert.True(Machine.Wait(() => Machine.Read("touchpad.txt") == "0"));
             Assert.Null(Machine.Rotation());
         }
 
