@@ -14,7 +14,7 @@ namespace TransformLib {
         /// &lt;Setting&gt;&lt;ShowToast&gt;false&lt;/ShowToast&gt;&lt;/Setting&gt;.
         /// </summary>
         public void LoadFromFile(string folder) {
-            string path = Path.Combine(Path.Combine(folder, "BRIVERIA Flip"), "setting.xml");
+            string path = Path.Combine(folder, "BRIVERIA Flip", "setting.xml");
             if (!File.Exists(path) || new FileInfo(path).Length == 0) {
                 return;
             }
