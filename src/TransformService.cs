@@ -8,6 +8,7 @@ using System.Security.Principal;
 using System.Threading;
 using System.Timers;
 using System.Windows;
+using Microsoft.Win32.SafeHandles;
 
 using TransformLib.LibToastLauncher;
 using TransformLib;
@@ -40,6 +41,11 @@ namespace TransformService {
         private bool _sensorReady = false;
 
         private System.Timers.Timer _timer;
+        /// <summary>
+        /// Held by each tick, reset and stop, so a tick that outlasts the interval never overlaps
+        /// the next one.
+        /// </summary>
+        private readonly object _timerLock = new object();
         private bool _logAngle = false;
 
         /// <summary>
@@ -275,24 +281,27 @@ namespace TransformService {
         private void ResetTimer() {
             try {
                 // Named mutex shared by every caller, including timer threads, so two resets never
-                // interleave.
-                using (Mutex m = new Mutex(false, "mReset")) {
-                    m.WaitOne();
+                // interleave. The timer lock, taken first as in each tick, keeps a reset out of a
+                // running tick or stop.
+                lock (this._timerLock) {
+                    using (Mutex m = new Mutex(false, "mReset")) {
+                        m.WaitOne();
 
-                    if (this._timer == null) {
-                        this.SetupTimer();
+                        if (this._timer == null) {
+                            this.SetupTimer();
+                        }
+
+                        this._timerCounter = _defaultTimerCounter;
+
+                        if (!this._timer.Enabled) {
+                            this._counterNb = 0;
+                            this._counterTb = 0;
+                            this._lastStatus = FlipStatus.JustStart;
+                            this._timer.Start();
+                        }
+
+                        m.ReleaseMutex();
                     }
-
-                    this._timerCounter = _defaultTimerCounter;
-
-                    if (!this._timer.Enabled) {
-                        this._counterNb = 0;
-                        this._counterTb = 0;
-                        this._lastStatus = FlipStatus.JustStart;
-                        this._timer.Start();
-                    }
-
-                    m.ReleaseMutex();
                 }
             }
             catch (Exception ex) {
@@ -302,13 +311,15 @@ namespace TransformService {
 
         private void StopTimer() {
             try {
-                if (this._timer == null) {
-                    this.SetupTimer();
+                lock (this._timerLock) {
+                    if (this._timer == null) {
+                        this.SetupTimer();
+                    }
+                    if (this._timer.Enabled) {
+                        this._timer.Stop();
+                    }
+                    this._timerCounter = 0;
                 }
-                if (this._timer.Enabled) {
-                    this._timer.Stop();
-                }
-                this._timerCounter = 0;
             }
             catch (Exception ex) {
                 EventLog.WriteEntry(ex.ToString(), EventLogEntryType.Error);
@@ -345,9 +356,11 @@ namespace TransformService {
         /// change, session or power event resets it.
         /// </summary>
         private void _timer_Elapsed(object sender, ElapsedEventArgs e) {
-            this.TwoSensorAnalysis();
-            if (!((--this._timerCounter) >= 0)) {
-                this.StopTimer();
+            lock (this._timerLock) {
+                this.TwoSensorAnalysis();
+                if (!((--this._timerCounter) >= 0)) {
+                    this.StopTimer();
+                }
             }
         }
 
@@ -631,6 +644,8 @@ namespace TransformService {
                 }
                 finally {
                     WIC.Undo();
+                    WIRC.Dispose();
+                    new SafeAccessTokenHandle(hTokenSIC).Dispose();
                 }
             }
             catch (Exception ex) {
@@ -935,7 +950,7 @@ namespace TransformService {
             else if ((angle < 185.0) && (angle > 30.0)) {
                 result = FlipStatus.Notebook;
             }
-            else if (this._lastAngle > 180.0) {
+            else if ((angle <= 30.0) && (this._lastAngle > 180.0)) {
                 _counterTb++;
                 result = FlipStatus.Tablet;
             }

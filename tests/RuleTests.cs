@@ -55,9 +55,9 @@ namespace TransformService.Tests {
             // From tablet, notebook needs more than 60 degrees, and only a lid at rest counts.
             Assert.Equal("JustStart Tablet Notebook JustStart", Decide(service, FlipStatus.Tablet, 1, 190, 200, 100, 50));
             Assert.Equal("JustStart JustStart", Decide(service, FlipStatus.Tablet, 1.5, 200, 100));
-            // A small angle right after one above 180 wrapped past 360: tablet.
+            // A small angle right after one above 180 wrapped past 360: tablet; the band stays undecided.
             Machine.Set(service, "_lastAngle", 200.0);
-            Assert.Equal("Tablet", Decide(service, FlipStatus.Notebook, 1, 10));
+            Assert.Equal("Tablet JustStart", Decide(service, FlipStatus.Notebook, 1, 10, 190));
         }
 
         [Fact]
