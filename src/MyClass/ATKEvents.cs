@@ -28,22 +28,22 @@ namespace TransformService.MyClass {
         public static void SetLightKeyboardWithEvent(bool bEnable) {
             // Opening fails silently when no process has created the event; the mode event is then
             // left untouched.
-            IntPtr intPtr = ATKEvents.OpenEvent(EVENT_MODIFY_STATE, false, "Global\\BRIVERIA ASLDRSrv Laptop Mode Event");
-            if (intPtr != IntPtr.Zero) {
+            IntPtr modeEvent = ATKEvents.OpenEvent(EVENT_MODIFY_STATE, false, "Global\\BRIVERIA ASLDRSrv Laptop Mode Event");
+            if (modeEvent != IntPtr.Zero) {
                 if (bEnable) {
-                    ATKEvents.SetEvent(intPtr);
+                    ATKEvents.SetEvent(modeEvent);
                 }
                 else {
-                    ATKEvents.ResetEvent(intPtr);
+                    ATKEvents.ResetEvent(modeEvent);
                 }
-                ATKEvents.CloseHandle(intPtr);
+                ATKEvents.CloseHandle(modeEvent);
             }
             // The change event is always set after the mode event, so a listener woken by it sees
             // the new mode.
-            IntPtr intPtr2 = ATKEvents.OpenEvent(EVENT_MODIFY_STATE, false, "Global\\BRIVERIA ASLDRSrv Mode Change Event");
-            if (intPtr2 != IntPtr.Zero) {
-                ATKEvents.SetEvent(intPtr2);
-                ATKEvents.CloseHandle(intPtr2);
+            IntPtr changeEvent = ATKEvents.OpenEvent(EVENT_MODIFY_STATE, false, "Global\\BRIVERIA ASLDRSrv Mode Change Event");
+            if (changeEvent != IntPtr.Zero) {
+                ATKEvents.SetEvent(changeEvent);
+                ATKEvents.CloseHandle(changeEvent);
             }
         }
     }
