@@ -418,7 +418,7 @@ namespace TransformService {
         /// Needs three consecutive notebook readings before acting, debouncing the hinge angle.
         /// </summary>
         private void FunctionNotebook(double angle) {
-            if (this._counterNb < 3) {
+            if (this._counterNb < _defaultWindowSize) {
                 return;
             }
 
@@ -438,7 +438,7 @@ namespace TransformService {
         /// above 330 degrees right after notebook, only records the state without acting.
         /// </summary>
         private void FunctionTablet(double angle) {
-            if (this._counterTb < 3) {
+            if (this._counterTb < _defaultWindowSize) {
                 return;
             }
 
