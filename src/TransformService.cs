@@ -344,7 +344,7 @@ namespace TransformService {
         /// </summary>
         private void SetupTimer() {
             this._timer = new System.Timers.Timer();
-            this._timer.Interval = Convert.ToDouble(400); // 0.4 sec.
+            this._timer.Interval = 400; // 0.4 sec.
             this._counterTb = 0;
             this._counterNb = 0;
             this._timer.Elapsed += new ElapsedEventHandler(this._timer_Elapsed);
