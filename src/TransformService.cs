@@ -60,7 +60,7 @@ namespace TransformService {
         private string _dir = null;
         private string _toastPath = null;
         private string _gSensorToggle;
-        private string _touchpadOprationPath;
+        private string _touchpadOperationPath;
 
         private int _timerCounter;
         private const int _defaultWindowSize = 3;
@@ -191,7 +191,7 @@ namespace TransformService {
             try {
                 string basePath = AppDomain.CurrentDomain.BaseDirectory;
                 this._gSensorToggle = Path.Combine(basePath, this._toggleName);
-                this._touchpadOprationPath = Path.Combine(basePath, this._touchpadName);
+                this._touchpadOperationPath = Path.Combine(basePath, this._touchpadName);
                 this._toastPath = Path.Combine(basePath, this._toastName);
                 this._launcher = Path.Combine(basePath, this._launcherName);
                 this._dir = basePath;
@@ -203,8 +203,8 @@ namespace TransformService {
 
         private void LoadUserSettings() {
             try {
-                WindowsIdentity identify = System.Security.Principal.WindowsIdentity.GetCurrent();
-                WindowsPrincipal principal = new WindowsPrincipal(identify);
+                WindowsIdentity identity = System.Security.Principal.WindowsIdentity.GetCurrent();
+                WindowsPrincipal principal = new WindowsPrincipal(identity);
                 string userName = principal.Identity.Name;
                 EventLog.WriteEntry("get: " + userName);
 
@@ -382,7 +382,7 @@ namespace TransformService {
             if (this._sensorReady) {
                 try {
                     EventLog.WriteEntry("new accelerometer");
-                    this._accelerometer = new LibAccelerometer(new LibAccelerometer.AccelerometerEventHandler(this.OnGSensorChagned));
+                    this._accelerometer = new LibAccelerometer(new LibAccelerometer.AccelerometerEventHandler(this.OnGSensorChanged));
                     this._accelerometer.SetupSensor();
                 }
                 catch (Exception ex) {
@@ -395,7 +395,7 @@ namespace TransformService {
         /// An empty message means a new reading, which restarts polling; any other message is an
         /// error text.
         /// </summary>
-        private void OnGSensorChagned(object sender, ClassEventArgs e) {
+        private void OnGSensorChanged(object sender, ClassEventArgs e) {
             if (string.IsNullOrEmpty(e.Message)) {
                 this.ResetTimer();
             }
@@ -590,7 +590,7 @@ namespace TransformService {
         private void SetTouchpadOperation0(int i) {
             try {
                 using (Process p = new Process()) {
-                    p.StartInfo.FileName = this._touchpadOprationPath;
+                    p.StartInfo.FileName = this._touchpadOperationPath;
                     p.StartInfo.UseShellExecute = false;
                     p.StartInfo.RedirectStandardOutput = true;
                     p.StartInfo.CreateNoWindow = true;
@@ -898,7 +898,7 @@ namespace TransformService {
                 // degrees keeps no decision.
                 switch (this.ToastStatus) {
                     case FlipStatus.JustStart:
-                        result = this.AngleAnalysisBegining(angle);
+                        result = this.AngleAnalysisBeginning(angle);
                         break;
                     case FlipStatus.Notebook:
                         result = this.AngleAnalysisNotebook(angle);
@@ -961,7 +961,7 @@ namespace TransformService {
         /// <summary>
         /// At start, angles below 20 degrees are taken as fully folded back, i.e. tablet.
         /// </summary>
-        private FlipStatus AngleAnalysisBegining(double angle) {
+        private FlipStatus AngleAnalysisBeginning(double angle) {
             FlipStatus result = FlipStatus.JustStart;
 
             if (angle > 195.0) {
