@@ -629,8 +629,8 @@ namespace TransformService {
                     return result;
                 }
 
-                WindowsIdentity WIRC = new WindowsIdentity(hTokenSIC);
-                WindowsImpersonationContext WIC = WIRC.Impersonate();
+                WindowsIdentity identity = new WindowsIdentity(hTokenSIC);
+                WindowsImpersonationContext impersonation = identity.Impersonate();
                 try {
                     string appdataFolder = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
                     this._settingPath = appdataFolder;
@@ -643,8 +643,8 @@ namespace TransformService {
                     }
                 }
                 finally {
-                    WIC.Undo();
-                    WIRC.Dispose();
+                    impersonation.Undo();
+                    identity.Dispose();
                     new SafeAccessTokenHandle(hTokenSIC).Dispose();
                 }
             }
