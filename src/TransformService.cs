@@ -623,13 +623,12 @@ namespace TransformService {
             bool result = false;
 
             try {
-                IntPtr hTokenSIC = SessionFinder.GetCurrentUserToken();
-                if (hTokenSIC == IntPtr.Zero) {
-                    result = false;
-                    return result;
+                IntPtr hToken = SessionFinder.GetCurrentUserToken();
+                if (hToken == IntPtr.Zero) {
+                    return false;
                 }
 
-                WindowsIdentity identity = new WindowsIdentity(hTokenSIC);
+                WindowsIdentity identity = new WindowsIdentity(hToken);
                 WindowsImpersonationContext impersonation = identity.Impersonate();
                 try {
                     string appdataFolder = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
@@ -645,7 +644,7 @@ namespace TransformService {
                 finally {
                     impersonation.Undo();
                     identity.Dispose();
-                    new SafeAccessTokenHandle(hTokenSIC).Dispose();
+                    new SafeAccessTokenHandle(hToken).Dispose();
                 }
             }
             catch (Exception ex) {
@@ -674,11 +673,9 @@ namespace TransformService {
         private bool CreateProcess(string str) {
             bool result = true;
             try {
-                IntPtr hTokenSIC = IntPtr.Zero;
-
-                hTokenSIC = SessionFinder.GetLocalInteractiveSession();
-                if (hTokenSIC != IntPtr.Zero) {
-                    ProcessLauncher.StartProcessAsUser(null, str, this._dir, hTokenSIC);
+                IntPtr hToken = SessionFinder.GetLocalInteractiveSession();
+                if (hToken != IntPtr.Zero) {
+                    ProcessLauncher.StartProcessAsUser(null, str, this._dir, hToken);
                 }
                 else {
                     result = false;
