@@ -358,7 +358,7 @@ namespace TransformService {
         private void _timer_Elapsed(object sender, ElapsedEventArgs e) {
             lock (this._timerLock) {
                 this.TwoSensorAnalysis();
-                if (!((--this._timerCounter) >= 0)) {
+                if (--this._timerCounter < 0) {
                     this.StopTimer();
                 }
             }
