@@ -10,7 +10,7 @@ using Service = TransformService.TransformService;
 
 namespace TransformService.Tests {
     /// <summary>
-    /// The rules the jobs rest on, through the service's own decision methods.
+    /// The rules the service acts on, through the service's own decision methods.
     /// </summary>
     public class RuleTests : IDisposable {
         private readonly Machine _machine = new Machine();

@@ -7,9 +7,10 @@ using Service = TransformService.TransformService;
 
 namespace TransformService.Tests {
     /// <summary>
-    /// One test a job, through the started service and the stand-in machine's files.
+    /// One test for each thing the service does, through the started service and the stand-in
+    /// machine's files.
     /// </summary>
-    public class JobTests : IDisposable {
+    public class ServiceTests : IDisposable {
         private readonly Machine _machine = new Machine();
 
         public void Dispose() {
