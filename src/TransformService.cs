@@ -406,8 +406,8 @@ namespace TransformService {
 
         private void SetupToast() {
             try {
-                var libTransformInstall = new LibToastInstaller();
-                libTransformInstall.TryCreateShortcut();
+                var toastInstaller = new LibToastInstaller();
+                toastInstaller.TryCreateShortcut();
             }
             catch (Exception ex) {
                 EventLog.WriteEntry(ex.ToString(), EventLogEntryType.Error);
